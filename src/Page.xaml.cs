@@ -145,6 +145,7 @@ namespace Silverlight
             // reading continues where the last part stopped.
             DisposePart();
             partlen = CalcPartLen();
+            MakeDiskCache();
             try
             {
                 req = (HttpWebRequest)WebRequest.Create(uri);

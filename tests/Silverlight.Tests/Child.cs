@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -42,6 +45,31 @@ namespace Silverlight.Tests
             Child host = new Child("SilverlightHost.dll", Path.Combine(Bin, "Silverlight.dll"), url, "page");
             host.Type("uploader.SetScopeName page");
             return host;
+        }
+
+        /// <summary>A loopback address on a port that nothing listens on yet.</summary>
+        public static string FreePrefix()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return "http://127.0.0.1:" + port + "/";
+        }
+
+        /// <summary>The upload server stand-in, listening on prefix and saving into folder.</summary>
+        public static Child Server(string prefix, string folder, params string[] max)
+        {
+            Child server = new Child("UploadServer.dll", new[] { prefix, folder }.Concat(max).ToArray());
+            server.Next("listening");
+            return server;
+        }
+
+        public static string TempFile(string name, byte[] data)
+        {
+            string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
+            File.WriteAllBytes(path, data);
+            return path;
         }
 
         public string[] Lines

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace Silverlight.Tests
@@ -6,13 +5,6 @@ namespace Silverlight.Tests
     public class UploaderTests
     {
         private const string Page = "http://127.0.0.1:9/page.html";
-
-        private static string TempFile(string name, int length)
-        {
-            string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
-            File.WriteAllBytes(path, new byte[length]);
-            return path;
-        }
 
         [Fact]
         public void StartRegistersUploader()
@@ -40,7 +32,7 @@ namespace Silverlight.Tests
         [Fact]
         public void BrowseQueuesChosenFilesOrTellsWhyNot()
         {
-            string a = TempFile("a.txt", 3), b = TempFile("b.txt", 4);
+            string a = Child.TempFile("a.txt", new byte[3]), b = Child.TempFile("b.txt", new byte[4]);
             using (Child host = Child.Host(Page))
             {
                 host.Browse(a, b);
@@ -63,7 +55,7 @@ namespace Silverlight.Tests
         {
             using (Child host = Child.Host(Page))
             {
-                string guid = host.Browse(TempFile("a.txt", 3))[0];
+                string guid = host.Browse(Child.TempFile("a.txt", new byte[3]))[0];
                 Assert.Equal(guid + "|3|a.txt", host.Call("uploader.GetItemInfo 0"));
                 Assert.Equal("null", host.Call("uploader.GetItemInfo 1"));
                 Assert.Equal("null", host.Call("uploader.GetItemInfo -1"));

@@ -28,14 +28,21 @@ namespace Silverlight.Tests
             return data;
         }
 
+        /// <summary>Browses a new file with data and uploads it; gives its guid.</summary>
+        private string Upload(string name, byte[] data)
+        {
+            string guid = _host.Browse(Child.TempFile(name, data))[0];
+            _host.Type("uploader.Upload " + guid + " upload");
+            return guid;
+        }
+
         [Fact]
         public void SmallFileGoesInOneRequestWithItsNameJSEncoded()
         {
             byte[] data = Data(5);
             using (Child server = Child.Server(_prefix, _folder))
             {
-                string guid = _host.Browse(Child.TempFile("it's.txt", data))[0];
-                _host.Type("uploader.Upload " + guid + " upload");
+                string guid = Upload("it's.txt", data);
                 Assert.Equal("window.page.OnSilverlightEvent('" + guid + "','response','Saved it\\x27s.txt, 5 bytes.','')", _host.Next("'response'"));
                 Assert.StartsWith("whole 5 it's.txt", server.Next("it's.txt"));
                 Assert.Equal(data, File.ReadAllBytes(Path.Combine(_folder, "it's.txt")));
@@ -48,8 +55,7 @@ namespace Silverlight.Tests
             byte[] data = Data(300000);
             using (Child server = Child.Server(_prefix, _folder))
             {
-                string guid = _host.Browse(Child.TempFile("big.bin", data))[0];
-                _host.Type("uploader.Upload " + guid + " upload");
+                string guid = Upload("big.bin", data);
                 _host.Next("'" + guid + "','progress','0','300000'");
                 _host.Next("'" + guid + "','progress','65536','300000'");
                 _host.Next("'" + guid + "','response','Saved big.bin, 300000 bytes.'");
@@ -78,8 +84,7 @@ namespace Silverlight.Tests
         {
             using (Child server = Child.Server(_prefix, _folder, "1000"))
             {
-                string guid = _host.Browse(Child.TempFile("big.bin", Data(300000)))[0];
-                _host.Type("uploader.Upload " + guid + " upload");
+                string guid = Upload("big.bin", Data(300000));
                 _host.Next("'" + guid + "','response','Error:");
                 Thread.Sleep(1000);
                 Assert.Single(server.Lines, line => line.Contains("big.bin"));

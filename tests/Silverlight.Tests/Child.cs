@@ -100,18 +100,18 @@ namespace Silverlight.Tests
             }
         }
 
-        /// <summary>Types a call and gives its answer, without the "= ".</summary>
-        public string Call(string call)
+        /// <summary>Types a call, and any lines it reads, and gives its answer without the "= ".</summary>
+        public string Call(params string[] lines)
         {
-            Type(call);
+            Type(lines);
             return Next("= ").Substring(2);
         }
 
         /// <summary>Browses the paths and gives the guids of the files queued once the page is told 'OK'.</summary>
         public string[] Browse(params string[] paths)
         {
-            Type("uploader.SetMultipleMode true", "uploader.Browse", string.Join(";", paths));
-            Assert.Equal("True", Next("= ").Substring(2));
+            Type("uploader.SetMultipleMode true");
+            Assert.Equal("True", Call("uploader.Browse", string.Join(";", paths)));
             Next("window.page.OnSilverlightSelect('OK')");
             int count = int.Parse(Call("uploader.GetItemCount"));
             string[] guids = new string[paths.Length];

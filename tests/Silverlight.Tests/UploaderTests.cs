@@ -38,12 +38,10 @@ namespace Silverlight.Tests
                 host.Browse(a, b);
                 Assert.Equal("2", host.Call("uploader.GetItemCount"));
 
-                host.Type("uploader.Browse", "");
-                Assert.Equal("True", host.Next("= ").Substring(2));
+                Assert.Equal("True", host.Call("uploader.Browse", ""));
                 host.Next("window.page.OnSilverlightSelect(false)");
 
-                host.Type("uploader.Browse", a + ";" + a + ".gone");
-                Assert.Equal("False", host.Next("= ").Substring(2));
+                Assert.Equal("False", host.Call("uploader.Browse", a + ";" + a + ".gone"));
                 host.Next("window.page.OnSilverlightSelect(false)");
                 Assert.Contains("a.txt.gone", host.Call("uploader.BrowseExceptionMessage"));
                 Assert.Equal("2", host.Call("uploader.GetItemCount"));

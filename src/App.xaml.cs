@@ -51,9 +51,9 @@ namespace Silverlight
             try
             {
                 string errorMsg = e.ExceptionObject.Message + e.ExceptionObject.StackTrace;
-                // Quotes and CRLF are rewritten so the text fits inside the double-quoted literal
-                // of the thrown script Error.
-                errorMsg = errorMsg.Replace('"', '\'').Replace("\r\n", "\\n");
+                // Backslashes, quotes and line ends are rewritten so the text fits inside the
+                // double-quoted literal of the thrown script Error.
+                errorMsg = errorMsg.Replace("\\", "\\\\").Replace('"', '\'').Replace("\r\n", "\\n").Replace("\n", "\\n");
 
                 System.Windows.Browser.HtmlPage.Window.Eval("throw new Error(\"Unhandled Error in Silverlight 2 Application " + errorMsg + "\");");
             }

@@ -236,6 +236,7 @@ namespace Silverlight
             }
             catch (Exception e)
             {
+                if (isdisposed) return;
                 Dispose();
                 FireEvent("error", "io", "Unable to open request stream." + e.ToString());
                 return;
@@ -307,6 +308,7 @@ namespace Silverlight
             }
             catch (Exception e)
             {
+                if (isdisposed) return;
                 Dispose();
                 FireEvent("error", "io", "Unable to get web http response." + e.ToString());
                 return;

@@ -18,8 +18,7 @@ namespace Silverlight
 
         private void Application_Startup(object sender, StartupEventArgs e)
         {
-            Silverlight.Page p = new Silverlight.Page();
-            this.RootVisual = p;
+            this.RootVisual = new Silverlight.Page();
             // The object is reachable from page script under "uploader" through the plug-in's
             // content; its ScriptableMember members form the script API.
             HtmlPage.RegisterScriptableObject("uploader", new Uploader());

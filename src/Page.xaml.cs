@@ -354,9 +354,7 @@ namespace Silverlight
 
         private void ReportProgress()
         {
-            DateTime now = DateTime.Now;
-            TimeSpan tsspan = now - _lastreporttime;
-            _lastreporttime = now;
+            _lastreporttime = DateTime.Now;
             FireEvent("progress", sendlen.ToString(), filelen.ToString());
         }
 
@@ -436,7 +434,7 @@ namespace Silverlight
         private static string JSEncodeReplace(Match m)
         {
             const string Digits = "0123456789ABCDEF";
-            int c = (char)m.Value[0];
+            int c = m.Value[0];
             int n1 = c % 16;
             int n2 = (c & 0xF0) / 16;
             return "\\x" + Digits[n2] + Digits[n1];

@@ -54,12 +54,12 @@ namespace Silverlight
         {
             // The context is captured when the call is made, not when the callback fires, so
             // completions return to the thread that started the request.
-            SynchronizationContext _context = SynchronizationContext.Current;
+            SynchronizationContext context = SynchronizationContext.Current;
             return delegate(IAsyncResult result)
             {
-                if (_context != null)
+                if (context != null)
                 {
-                    _context.Post(delegate(object e) { callback(result); }, null);
+                    context.Post(delegate(object e) { callback(result); }, null);
                 }
                 else
                 {
